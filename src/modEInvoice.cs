@@ -300,10 +300,10 @@ namespace SelsaRen
 
             using (DataTable dtTemp = modFirebirdConn.getData(sqlBuyer, modFirebirdConn.fbconEInv))
             {
-                modShare.writeLog(logfile, "   RECORD : " + dtTemp.Rows.Count.ToString());
-
                 if (dtTemp != null)
                 {
+                    modShare.writeLog(logfile, "   RECORD : " + dtTemp.Rows.Count.ToString());
+
                     // isUpdated stays false once any batch fails and is never set back to true.
                     // The saved date then stays where it was, and the next run queries the failed
                     // records again.
@@ -417,10 +417,10 @@ namespace SelsaRen
 
             using (DataTable dtTemp = modFirebirdConn.getData(sqlSupplier, modFirebirdConn.fbconEInv))
             {
-                modShare.writeLog(logfile, "   RECORD : " + dtTemp.Rows.Count.ToString());
-
                 if (dtTemp != null)
                 {
+                    modShare.writeLog(logfile, "   RECORD : " + dtTemp.Rows.Count.ToString());
+
                     bool isSuccessResp = true;
                     bool isUpdated = true;
 
@@ -520,10 +520,10 @@ namespace SelsaRen
 
             using ( DataTable dtTemp = modFirebirdConn.getData(sqlTrx, modFirebirdConn.fbconEInv) )
             {
-                modShare.writeLog(logfile, "   RECORD : " + dtTemp.Rows.Count.ToString());
-
                 if (dtTemp != null)
                 {
+                    modShare.writeLog(logfile, "   RECORD : " + dtTemp.Rows.Count.ToString());
+
                     bool isSuccessResp = true;
                     bool isUpdated = true;
 
