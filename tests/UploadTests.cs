@@ -83,14 +83,9 @@ public class UploadTests : IDisposable
         return modShare.logPath + "\\" + name + DateTime.Today.ToString("yyyyMMdd") + ".log";
     }
 
-    void Buyer(string tin, string name)
+    void Party(string table, string tin, string name)
     {
-        Exec("INSERT INTO BUYERS (TIN_ID, REGISTRATION_NAME1) VALUES (@p0, @p1)", tin, name);
-    }
-
-    void Supplier(string tin, string name)
-    {
-        Exec("INSERT INTO SUPPLIERS (TIN_ID, REGISTRATION_NAME1) VALUES (@p0, @p1)", tin, name);
+        Exec("INSERT INTO " + table + " (TIN_ID, REGISTRATION_NAME1) VALUES (@p0, @p1)", tin, name);
     }
 
     void Transaction(string id)
@@ -113,8 +108,8 @@ public class UploadTests : IDisposable
     [Fact]
     public void NothingIsMarkedOrSavedWhenTheServiceCannotBeReached()
     {
-        Buyer("C100", "Buyer");
-        Supplier("S100", "Supplier");
+        Party("BUYERS", "C100", "Buyer");
+        Party("SUPPLIERS", "S100", "Supplier");
         Transaction("T1");
 
         Run("API_URL=http://127.0.0.1:" + FreePort() + "/EInvoiceAPI/");
@@ -131,8 +126,8 @@ public class UploadTests : IDisposable
     [InlineData("SUPPLIERS", "SUPPLIER", "SYNC_SUPPLIERS_", "supplier.php")]
     public void AcceptedPartiesAreMarkedAndTheDateSaved(string table, string kind, string log, string file)
     {
-        Exec("INSERT INTO " + table + " (TIN_ID, REGISTRATION_NAME1) VALUES (@p0, @p1)", "P1", "One");
-        Exec("INSERT INTO " + table + " (TIN_ID, REGISTRATION_NAME1) VALUES (@p0, @p1)", "P2", "Two");
+        Party(table, "P1", "One");
+        Party(table, "P2", "Two");
 
         Run("DB_LOCATION=TEST");
 
@@ -147,8 +142,8 @@ public class UploadTests : IDisposable
     [Fact]
     public void TransactionsGoWithTheirLinesAfterTheirBuyerAndSupplier()
     {
-        Buyer("C100", "Buyer");
-        Supplier("S100", "Supplier");
+        Party("BUYERS", "C100", "Buyer");
+        Party("SUPPLIERS", "S100", "Supplier");
         Transaction("T1");
         Transaction("T2");
         Exec("INSERT INTO EINVOICE_TRANSACTIONS_DETAILS (ID, SEQNO, DESCRIPTION) VALUES (@p0, @p1, @p2)", "T1", 2, "second line");
@@ -170,9 +165,9 @@ public class UploadTests : IDisposable
     [Fact]
     public void ARejectedRecordAndThoseAfterItStayUnmarkedUntilTheNextRun()
     {
-        Buyer("C100", "Good");
-        Buyer("C200", null);
-        Buyer("C300", "Good");
+        Party("BUYERS", "C100", "Good");
+        Party("BUYERS", "C200", null);
+        Party("BUYERS", "C300", "Good");
 
         Run();
 
@@ -189,9 +184,9 @@ public class UploadTests : IDisposable
     [Fact]
     public void MoreRowsThanMaxPerTransactionGoInSeveralPosts()
     {
-        Buyer("C100", "One");
-        Buyer("C200", "Two");
-        Buyer("C300", "Three");
+        Party("BUYERS", "C100", "One");
+        Party("BUYERS", "C200", "Two");
+        Party("BUYERS", "C300", "Three");
 
         Run("MAX_PER_TRANSACTION=2");
 
@@ -202,7 +197,7 @@ public class UploadTests : IDisposable
     [Fact]
     public void RowsAlreadyMarkedOrOlderThanTheSavedDateAreNotSent()
     {
-        Buyer("NEW1", "New");
+        Party("BUYERS", "NEW1", "New");
         Exec("INSERT INTO BUYERS (TIN_ID, REGISTRATION_NAME1, STATUS) VALUES (@p0, @p1, @p2)", "SENT1", "Sent", "T");
         Exec("INSERT INTO BUYERS (TIN_ID, REGISTRATION_NAME1, UPDATED_AT) VALUES (@p0, @p1, @p2)", "OLD1", "Old", DateTime.Today.AddDays(-10));
 
