@@ -732,11 +732,11 @@ namespace SelsaRen
         /// </summary>
         private bool responseUpdate<T>(string docType, string response, List<T> list)
         {
-            bool flag = true;
+            bool isAllMarked = true;
 
             if (modShare.isValidJson(response))
             {
-                string message = "";
+                string rejectedKey = "";
                 bool isSuccessResp = false;
                 resultResponse rObj = JsonConvert.DeserializeObject<resultResponse>(response);
                 // A reply without a status field leaves status null, and this call then throws.
@@ -751,7 +751,7 @@ namespace SelsaRen
                     Match m = Regex.Match(rObj.message, pattern);
                     if (m.Success)
                     {
-                        message = m.Groups[1].Value;
+                        rejectedKey = m.Groups[1].Value;
                         // Treated as a partial success so that the records before the rejected one
                         // can still be marked.
                         isSuccessResp = true;
@@ -760,9 +760,8 @@ namespace SelsaRen
 
                 if (isSuccessResp)
                 {
-                    string rValue = "";
+                    string keyValue = "";
                     string sqlCmd = "";
-                    flag = true;
 
                     for(int i =0; i < list.Count; i++)
                     {
@@ -775,16 +774,16 @@ namespace SelsaRen
                             // the column in each UPDATE below.
                             if (p.Name == "TIN_ID" || p.Name == "ID" )
                             {
-                                rValue = p.GetValue(item).ToString();
+                                keyValue = p.GetValue(item).ToString();
                                 break;
                             }
                         }
 
-                        // Under a "success" reply the message stays empty, so a record whose key
-                        // is empty stops the marking here and makes the batch count as failed.
-                        if (rValue == message)
+                        // Under a "success" reply rejectedKey stays empty, so a record whose key is
+                        // empty stops the marking here and makes the batch count as failed.
+                        if (keyValue == rejectedKey)
                         {
-                            flag = false;
+                            isAllMarked = false;
                             break;
                         }
 
@@ -792,13 +791,13 @@ namespace SelsaRen
                         // update runs.
                         if (docType.Equals("BUYERS"))
                         {
-                            sqlCmd = "UPDATE BUYERS SET STATUS = 'T' WHERE TIN_ID = '" + rValue.Replace("'", "''") + "'";
+                            sqlCmd = "UPDATE BUYERS SET STATUS = 'T' WHERE TIN_ID = '" + keyValue.Replace("'", "''") + "'";
                         } else if (docType.Equals("SUPPLIERS"))
                         {
-                            sqlCmd = "UPDATE SUPPLIERS SET STATUS = 'T' WHERE TIN_ID = '" + rValue.Replace("'", "''") + "'";
+                            sqlCmd = "UPDATE SUPPLIERS SET STATUS = 'T' WHERE TIN_ID = '" + keyValue.Replace("'", "''") + "'";
                         } else if (docType.Equals("TRANSACTION"))
                         {
-                            sqlCmd = "UPDATE EINVOICE_TRANSACTIONS SET EXPORTED = 'T' WHERE ID = '" + rValue.Replace("'", "''") + "'";
+                            sqlCmd = "UPDATE EINVOICE_TRANSACTIONS SET EXPORTED = 'T' WHERE ID = '" + keyValue.Replace("'", "''") + "'";
                         }
 
                         if (!sqlCmd.Equals("")) modFirebirdConn.ExecSQL(sqlCmd, modFirebirdConn.fbconEInv);
@@ -806,7 +805,7 @@ namespace SelsaRen
 
                     // Returns false when marking stopped at the rejected key, which keeps the
                     // caller from saving a new last upload date.
-                    return flag;
+                    return isAllMarked;
                 } else
                 {
                     return false;
