@@ -368,15 +368,15 @@ namespace SelsaRen
                         }
                     }
 
-                    // Post the remaining transactions
+                    // Post the remaining buyers
                     if (bdDetail.Count > 0)
                     {
-                        buyers btrx = new buyers
+                        buyers bobj = new buyers
                         {
                             CONNECTION = ConnLocation,
                             BUYERS = new List<buyerDetail>(bdDetail)
                         };
-                        string jsonString = JsonConvert.SerializeObject(btrx, Formatting.Indented);
+                        string jsonString = JsonConvert.SerializeObject(bobj, Formatting.Indented);
                         string jsonResponse = callAPI(logfile, BuyerApi, jsonString);
                         isSuccessResp = responseUpdate<buyerDetail>("BUYERS", jsonResponse, bdDetail);
                         if (!isSuccessResp) isUpdated = false;
@@ -472,7 +472,7 @@ namespace SelsaRen
                         }
                     }
 
-                    // Post the remaining transactions
+                    // Post the remaining suppliers
                     if (sdDetail.Count > 0)
                     {
                         suppliers sobj = new suppliers
@@ -828,16 +828,16 @@ namespace SelsaRen
         /// reply. Returns the reply body, or an empty string when the call did not succeed, which
         /// the caller treats as a failed batch.
         /// </summary>
-        private string callAPI(string logfile, string phpFile, string jsonFile)
+        private string callAPI(string logfile, string phpFile, string jsonBody)
         {
             string uri = UrlApi + phpFile;
 
-            modShare.writeLog(logfile, uri + " >> REQUEST: " + jsonFile);
+            modShare.writeLog(logfile, uri + " >> REQUEST: " + jsonBody);
             var client = new RestClient(uri);
             var request= new RestRequest(Method.POST);
             // Added as the raw request body with content type application/json, not as a form
             // field.
-            request.AddParameter("application/json", jsonFile, ParameterType.RequestBody);
+            request.AddParameter("application/json", jsonBody, ParameterType.RequestBody);
             var response = client.Execute(request);
             
             modShare.writeLog(logfile, uri + " >> RESPONSE: " + response.Content);
